@@ -13,9 +13,11 @@ public class LauncherTests : IDisposable
 {
     static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
     readonly string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+    readonly string core;
 
     public LauncherTests()
     {
+        core = Path.Combine(dir, "draderex_core.exe");
         Directory.CreateDirectory(dir);
         foreach (string f in new[] { "draderex.exe", "libuser32.so" })
             File.Copy(Path.Combine(Bin, f), Path.Combine(dir, f));
@@ -54,7 +56,7 @@ public class LauncherTests : IDisposable
     [Fact]
     public void StartPassesArgumentsAndClosesWhenTheMainWindowShows()
     {
-        File.Copy(Path.Combine(Bin, "draderex_core.exe"), Path.Combine(dir, "draderex_core.exe"));
+        File.Copy(Path.Combine(Bin, "draderex_core.exe"), core);
         Process p = Launch("a \"b\\\"c\"");
         Assert.True(p.WaitForExit(30000));
         Assert.Equal(0, p.ExitCode);
@@ -66,7 +68,6 @@ public class LauncherTests : IDisposable
     [Fact]
     public void AlreadyRunningStartsNoSecondMainProgram()
     {
-        string core = Path.Combine(dir, "draderex_core.exe");
         File.Copy(Path.Combine(Bin, "draderex_core.exe"), core);
         Process.Start(new ProcessStartInfo(core) { UseShellExecute = false, RedirectStandardOutput = true });
         for (int i = 0; i < 60 && Run("xdotool", "search --onlyvisible --name \"DRADEREX Eye_tracker\"") != 0; i++)
@@ -101,7 +102,6 @@ public class LauncherTests : IDisposable
 
     void Core(string script, bool runnable)
     {
-        string core = Path.Combine(dir, "draderex_core.exe");
         File.WriteAllText(core, "#!/bin/sh\n" + script + "\n");
         Run("chmod", (runnable ? "+x " : "-x ") + core);
     }
