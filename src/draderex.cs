@@ -151,9 +151,10 @@ static class Program {
     static string BuildArgs(string[] args)
     {
         // The main program receives "--launched" first. Each user argument is quoted with its
-        // inner quotes escaped, so ab"c becomes "ab\"c".
+        // inner quotes escaped and its trailing backslashes doubled, so ab"c becomes "ab\"c" and
+        // dir\ becomes "dir\\", whose closing quote then stays a quote.
         var sb = new StringBuilder("--launched");
-        foreach (string a in args) sb.Append(" \"").Append(a.Replace("\"", "\\\"")).Append('"');
+        foreach (string a in args) sb.Append(" \"").Append(a.Replace("\"", "\\\"")).Append('\\', a.Length - a.TrimEnd('\\').Length).Append('"');
         return sb.ToString();
     }
 

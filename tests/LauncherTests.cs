@@ -57,11 +57,11 @@ public class LauncherTests : IDisposable
     public void StartPassesArgumentsAndClosesWhenTheMainWindowShows()
     {
         File.Copy(Path.Combine(Bin, "draderex_core.exe"), core);
-        Process p = Launch("a \"b\\\"c\"");
+        Process p = Launch("a \"b\\\"c\" dir\\\\ e");
         Assert.True(p.WaitForExit(30000));
         Assert.Equal(0, p.ExitCode);
-        Assert.Equal(new[] { "--launched", "a", "b\"c" },
-            new[] { p.StandardOutput.ReadLine(), p.StandardOutput.ReadLine(), p.StandardOutput.ReadLine() });
+        Assert.Equal(new[] { "--launched", "a", "b\"c", "dir\\", "e" },
+            Enumerable.Range(0, 5).Select(i => p.StandardOutput.ReadLine()));
         Assert.Equal(0, Run("xdotool", "search --onlyvisible --name \"DRADEREX Eye_tracker\""));
     }
 
